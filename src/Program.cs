@@ -88,15 +88,15 @@ namespace DALVIRO
                 int pathLen = ConfPath.Length;
                 try
                 {
-                    if (checkConfig1 == pathLen - 12 && checkConfig1 != -1)
+                    if (checkConfig1 == pathLen - 11 && checkConfig1 != -1)
                     {
-                        ConfPath = ConfPath.Substring(0, pathLen - 12);
+                        ConfPath = ConfPath.Substring(0, pathLen - 11);
                         GlobalVariable.DLLPath = ConfPath;
                         GlobalVariable.CheckDLLPath = true;
                     }
-                    else if (checkConfig2 == pathLen - 8 && checkConfig2 != -1)
+                    else if (checkConfig2 == pathLen - 7 && checkConfig2 != -1)
                     {
-                        ConfPath = ConfPath.Substring(0, pathLen - 8);
+                        ConfPath = ConfPath.Substring(0, pathLen - 7);
                         GlobalVariable.DLLPath = ConfPath;
                         GlobalVariable.CheckDLLPath = true;
                     }
