@@ -110,7 +110,9 @@ namespace DALVIRO
             {
                 Trace.WriteLine("Sending image of size:" + ImageArray.Length);
                 Console.WriteLine("Sending image of size:" + ImageArray.Length);
-                CheckAssembly.GetMethodResult("SendFWilo4", new object[] { ImageArray, fwerr });  
+                object[] sendArgs = new object[] { ImageArray, fwerr };
+                CheckAssembly.GetMethodResult("SendFWilo4", sendArgs);
+                fwerr = (int)sendArgs[1];
                 if (fwerr == 1)
                 {
                     String message = "\nERROR:Could not send the firmware image file.";
@@ -146,7 +148,9 @@ namespace DALVIRO
             bool res = true;
             while (res)
             {
-                CheckAssembly.GetMethodResult("ReceiveFW", new object[] { numread, output }); 
+                object[] receiveArgs = new object[] { numread, output };
+                CheckAssembly.GetMethodResult("ReceiveFW", receiveArgs);
+                numread = (int)receiveArgs[0];
                 if (GlobalVariable.CheckMessage)
                 {
                     return "ERROR";

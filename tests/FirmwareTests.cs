@@ -50,5 +50,15 @@ namespace DALVIRO.Tests
             Assert.Contains("Script failed for IP:" + server, output);
             Assert.Contains("nothere.bin", File.ReadAllText(Path.Combine(folder, "127.0.0.1")));
         }
+
+        [Fact]
+        public void ReportsAnImageThatCouldNotBeSent()
+        {
+            // Larger than the stand-in's flash: it closes the connection while the image is sent.
+            File.WriteAllBytes(Path.Combine(folder, "big.bin"), new byte[33 << 20]);
+            string output = Flash("UPDATE_RIB_FIRMWARE", "big.bin");
+            Assert.Contains("Script failed for IP:" + server, output);
+            Assert.Contains("ERROR:Could not send the firmware image file.", File.ReadAllText(Path.Combine(folder, "127.0.0.1")));
+        }
     }
 }

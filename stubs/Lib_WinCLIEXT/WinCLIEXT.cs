@@ -57,7 +57,9 @@ namespace Lib_WinCLIEXT
         {
             try
             {
-                stream.Write(image, 0, image.Length);
+                // In pieces: Mono's SslStream copies what is left of a buffer for each record it writes.
+                for (int sent = 0; sent < image.Length; sent += 16384)
+                    stream.Write(image, sent, Math.Min(16384, image.Length - sent));
                 stream.Flush();
             }
             catch (Exception)

@@ -1,7 +1,8 @@
 // Stand-in for an iLO management processor, a device that can't be had here: a plain program that
 // lets DALVIRO's code run against it. HTTPS on 127.0.0.1 and ::1, one user name and password.
 // POST /ribcl answers a 'No error' RESPONSE for each command inside LOGIN (it carries out none of them);
-// POST /cgi-bin/uploadRibclFiles keeps a firmware image and answers with a RibclFlash cookie.
+// POST /cgi-bin/uploadRibclFiles keeps a firmware image and answers with a RibclFlash cookie;
+// it closes the connection, unread, on an upload larger than 32 MB, the size of its flash.
 // Usage: mono iLO.exe PORT USER PASSWORD [--ilo2]   (--ilo2: answer as an iLO 2, without HTTP)
 using System;
 using System.Collections.Generic;
@@ -28,6 +29,7 @@ namespace iLO
         private static readonly Random random = new Random();
         private static string cookie, imageName;
         private static int imageLength;
+        private const int FlashSize = 32 << 20;
 
         static void Main(string[] args)
         {
@@ -65,6 +67,8 @@ namespace iLO
                     Dictionary<string, string> headers = new Dictionary<string, string>();
                     foreach (string line in lines.Skip(1).Where(l => l.Contains(':')))
                         headers[line.Substring(0, line.IndexOf(':')).Trim().ToLower()] = line.Substring(line.IndexOf(':') + 1).Trim();
+                    if (lines[0].Contains(" /cgi-bin/uploadRibclFiles ") && int.Parse(headers["content-length"]) > FlashSize)
+                        return;
                     byte[] body = new byte[int.Parse(headers["content-length"])];
                     for (int read = 0, n = 1; read < body.Length && n > 0; read += n)
                         n = ssl.Read(body, read, body.Length - read);
