@@ -67,9 +67,10 @@ namespace iLO
                     Dictionary<string, string> headers = new Dictionary<string, string>();
                     foreach (string line in lines.Skip(1).Where(l => l.Contains(':')))
                         headers[line.Substring(0, line.IndexOf(':')).Trim().ToLower()] = line.Substring(line.IndexOf(':') + 1).Trim();
-                    if (lines[0].Contains(" /cgi-bin/uploadRibclFiles ") && int.Parse(headers["content-length"]) > FlashSize)
+                    int length = int.Parse(headers["content-length"]);
+                    if (lines[0].Contains(" /cgi-bin/uploadRibclFiles ") && length > FlashSize)
                         return;
-                    byte[] body = new byte[int.Parse(headers["content-length"])];
+                    byte[] body = new byte[length];
                     for (int read = 0, n = 1; read < body.Length && n > 0; read += n)
                         n = ssl.Read(body, read, body.Length - read);
                     Console.WriteLine(lines[0] + " (" + body.Length + " bytes)");
