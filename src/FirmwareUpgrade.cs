@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using System.Net;
 using System.IO;
-using System.Net.NetworkInformation;
-using ReturnResult = System.Collections.Generic.List<byte[]>;
 using System.Collections.Generic;
 using System.Diagnostics;
 namespace DALVIRO
@@ -22,9 +20,7 @@ namespace DALVIRO
         {
             
             String hostname = System.Net.Dns.GetHostName();
-            String tempfilename = GlobalVariable.FirmWareFile + "\" IMAGE_LENGTH=\"" + GlobalVariable.FirmwareSize;
-            string FirmwareReplace = GlobalVariable.FirmWareFile + "\" IMAGE_LENGTH=\"" + GlobalVariable.FirmwareSize;
-            string LangFileName = GlobalVariable.FirmWareFile + "\" IMAGE_LENGTH=\"" + GlobalVariable.FirmwareSize;
+            String fileWithLength = GlobalVariable.FirmWareFile + "\" IMAGE_LENGTH=\"" + GlobalVariable.FirmwareSize;
             List<string> commands = new List<string>();
             int clen = 0;
             string firmwaretempfile = script;
@@ -32,7 +28,7 @@ namespace DALVIRO
             {
                 if (GlobalVariable.FirmWareFile.Contains(".bin"))
                 {
-                    firmwaretempfile = firmwaretempfile.Replace(GlobalVariable.FirmWareFile, tempfilename);
+                    firmwaretempfile = firmwaretempfile.Replace(GlobalVariable.FirmWareFile, fileWithLength);
                     commands.Add(firmwaretempfile);
                     clen = firmwaretempfile.Length;
                 }
@@ -47,7 +43,7 @@ namespace DALVIRO
             {
                 if (GlobalVariable.FirmWareFile.Contains(".lpk"))
                 {
-                    firmwaretempfile=firmwaretempfile.Replace(GlobalVariable.FirmWareFile,LangFileName);
+                    firmwaretempfile=firmwaretempfile.Replace(GlobalVariable.FirmWareFile,fileWithLength);
                     commands.Add(firmwaretempfile);
                     clen = firmwaretempfile.Length;
                 }
@@ -61,7 +57,7 @@ namespace DALVIRO
             }
             if (script.Contains("UPDATE_FIRMWARE"))
             {
-                firmwaretempfile = firmwaretempfile.Replace(GlobalVariable.FirmWareFile, FirmwareReplace);
+                firmwaretempfile = firmwaretempfile.Replace(GlobalVariable.FirmWareFile, fileWithLength);
                 commands.Add(firmwaretempfile);
                 clen = firmwaretempfile.Length;
             }
@@ -169,9 +165,8 @@ namespace DALVIRO
                 String CookieString = "Set-Cookie: RibclFlash=";
                 if (TempCookie.Contains(CookieString))
                 {
-                    int size = CookieString.Length;
-                    int postion = TempCookie.IndexOf("Set-Cookie: RibclFlash=");
-                    cookie = TempCookie.Substring(postion + 4);
+                    int position = TempCookie.IndexOf(CookieString);
+                    cookie = TempCookie.Substring(position + 4);
                     cookie = cookie.Substring(0, 70);
                     cookie = cookie + "\r\n";
                     Trace.WriteLine(cookie);
@@ -180,10 +175,10 @@ namespace DALVIRO
             }
             CheckAssembly.GetMethodResult("DisConnect", null);
             string[] multicommand = commands.ToArray();
-            String[] GetHeader1;
+            String[] ribclHeader;
             if (cookie.Length == 0)
             {
-                GetHeader1 = new String[3] { "POST /ribcl HTTP/1.1\r\nHOST: "+hostname+"\r\nTE: chunked\r\n", "Connection: Close\r\n", "Content-length: " + clen + "\r\n\r\n" };
+                ribclHeader = new String[3] { "POST /ribcl HTTP/1.1\r\nHOST: "+hostname+"\r\nTE: chunked\r\n", "Connection: Close\r\n", "Content-length: " + clen + "\r\n\r\n" };
                 if (Arguments.Verbose)
                 {
                     Console.WriteLine("\nUnable to receive the cookie sent by the firmware\n");
@@ -191,7 +186,7 @@ namespace DALVIRO
             }
             else
             {
-                GetHeader1 = new String[4] { "POST /ribcl HTTP/1.1\r\nHOST: " + hostname + "\r\nTE: chunked\r\n", cookie, "Connection: Close\r\n", "Content-length: " + clen + "\r\n\r\n" };
+                ribclHeader = new String[4] { "POST /ribcl HTTP/1.1\r\nHOST: " + hostname + "\r\nTE: chunked\r\n", cookie, "Connection: Close\r\n", "Content-length: " + clen + "\r\n\r\n" };
                 if (Arguments.Verbose)
                 {
                     Console.WriteLine("\nReceived the Cookie:\n {0}\n\n", cookie);
@@ -201,10 +196,10 @@ namespace DALVIRO
             {
                 StringBuilder sb = new StringBuilder();
                 int total = 0;
-                for (int i = 0; i < GetHeader1.Length; i++)
+                for (int i = 0; i < ribclHeader.Length; i++)
                 {
-                    sb.Append(GetHeader1[i]);
-                    total += GetHeader1[i].Length;
+                    sb.Append(ribclHeader[i]);
+                    total += ribclHeader[i].Length;
                 }
                 Console.WriteLine("DALVIRO.exe: Sending (" + total + ")");
                 Console.WriteLine(sb.ToString());
@@ -217,7 +212,7 @@ namespace DALVIRO
                     Console.WriteLine(multicommand[i] + "\n");
                 }
             }
-            object result = CheckAssembly.GetMethodResult("iLOMultipleSend", new object[] { multicommand, GetHeader1, Arguments.IP, Arguments.Port, true });  //multi command send
+            object result = CheckAssembly.GetMethodResult("iLOMultipleSend", new object[] { multicommand, ribclHeader, Arguments.IP, Arguments.Port, true });  //multi command send
 
             if (GlobalVariable.CheckMessage)
             {
