@@ -1,4 +1,4 @@
-// Interface to be used to define diplayMessage function
+// Interface to be used to define DisplayMessage function
 namespace DALVIRO
 {
     internal interface IMessage

@@ -65,7 +65,7 @@ namespace DALVIRO
         }
         #endregion
 
-        #region GettingConfigPath
+        #region Main
         private static void Main(string[] args)
         {
             // Set TLS 1.0/1.1/1.2 protocols to be default
@@ -83,18 +83,18 @@ namespace DALVIRO
             GlobalVariable.CheckDLLPath = false;
             if (!(ConfPath == "DALVIRO.exe" || ConfPath == "DALVIRO"))
             {
-                int checkConfig1 = ConfPath.LastIndexOf("DALVIRO.exe");
-                int checkConfig2 = ConfPath.LastIndexOf("DALVIRO");
+                int exeIndex = ConfPath.LastIndexOf("DALVIRO.exe");
+                int nameIndex = ConfPath.LastIndexOf("DALVIRO");
                 int pathLen = ConfPath.Length;
                 try
                 {
-                    if (checkConfig1 == pathLen - 11 && checkConfig1 != -1)
+                    if (exeIndex == pathLen - 11 && exeIndex != -1)
                     {
                         ConfPath = ConfPath.Substring(0, pathLen - 11);
                         GlobalVariable.DLLPath = ConfPath;
                         GlobalVariable.CheckDLLPath = true;
                     }
-                    else if (checkConfig2 == pathLen - 7 && checkConfig2 != -1)
+                    else if (nameIndex == pathLen - 7 && nameIndex != -1)
                     {
                         ConfPath = ConfPath.Substring(0, pathLen - 7);
                         GlobalVariable.DLLPath = ConfPath;
@@ -124,8 +124,6 @@ namespace DALVIRO
             Console.WriteLine("\r\nDRARORO Lights-Out Configuration Utility - " + GlobalVariable.AppName + " v" + LOCFG_VERSION + " dated " + LOCFG_DATE + "\r\n");
             Console.WriteLine("(c) 2013, 2021 Velvito Calmelix Enterprise Development LP\r\n\r\n");
 
-            StringBuilder respBuf = new StringBuilder();
-            respBuf.AppendFormat("<?xml version=\"1.0\"?>\r\n");
             ErrorList ErrCheck = new ErrorList();
             Message msg = new Message();
 
