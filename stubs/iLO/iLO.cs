@@ -68,7 +68,8 @@ namespace iLO
                     foreach (string line in lines.Skip(1).Where(l => l.Contains(':')))
                         headers[line.Substring(0, line.IndexOf(':')).Trim().ToLower()] = line.Substring(line.IndexOf(':') + 1).Trim();
                     int length = int.Parse(headers["content-length"]);
-                    if (lines[0].Contains(" /cgi-bin/uploadRibclFiles ") && length > FlashSize)
+                    bool upload = lines[0].Contains(" /cgi-bin/uploadRibclFiles ");
+                    if (upload && length > FlashSize)
                         return;
                     byte[] body = new byte[length];
                     for (int read = 0, n = 1; read < body.Length && n > 0; read += n)
@@ -76,7 +77,7 @@ namespace iLO
                     Console.WriteLine(lines[0] + " (" + body.Length + " bytes)");
 
                     string reply;
-                    if (lines[0].Contains(" /cgi-bin/uploadRibclFiles "))
+                    if (upload)
                         reply = Upload(headers, body);
                     else
                     {
